@@ -90,7 +90,18 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
     }));
 
     public TerminalTab(string title) : this(TerminalProfile.PowerShell) => automaticTitle = title;
-    public TerminalTab(TerminalProfile profile, bool administrator = false) : this(profile, new(profile, administrator)) { }
+    public TerminalTab(TerminalProfile profile, bool administrator = false) : this(profile, new ShellSession(profile, administrator)) { }
+    private TerminalTab(TerminalProfile profile, ShellSession session)
+    {
+        Profile = profile;
+        Session = session;
+        Host = new ContentControl();
+        automaticTitle = profile.Name;
+        appearance = new TerminalOptions();
+        Session.Exited += ProcessExited;
+        Session.Completed += QueueCompletedTabClose;
+        PropertyChangedEventManager.AddHandler(Localization.Current, LanguageChanged, nameof(Localization.LanguageCode));
+    }
     private void ProcessExited(int code) => Host.Dispatcher.BeginInvoke(() => Notify("Process exited (code {0})", code));
     private void QueueCompletedTabClose()
     {
