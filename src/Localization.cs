@@ -18,7 +18,6 @@ public sealed class Localization : INotifyPropertyChanged
         ["Waiting for Administrator approval…"] = "Warten auf Administratorfreigabe…",
         ["Terminal error: {0}"] = "Terminalfehler: {0}",
         ["Could not start terminal: {0}"] = "Terminal konnte nicht gestartet werden: {0}",
-        ["New tab"] = "Neuer Tab",
         ["New Administrator tab"] = "Neuer Administrator-Tab",
         ["Rename"] = "Umbenennen",
         ["Close"] = "Schließen",

@@ -42,8 +42,7 @@ public sealed class ShellSession(TerminalProfile profile, bool administrator) : 
                 var code = await exited.Task;
                 HasEnded = true;
                 Exited?.Invoke(code);
-                // ConPTY keeps its output pipe open after the shell ends, so the rest of the output is
-                // given a moment to arrive there; a Linux pty ends reading by itself.
+                // ConPTY keeps its output pipe open after the shell ends: the rest gets a moment to arrive.
                 await Task.WhenAny(reading, Task.Delay(1000));
                 Completed?.Invoke();
             });
@@ -101,15 +100,13 @@ public sealed class ShellSession(TerminalProfile profile, bool administrator) : 
                 }
             }
             catch (Exception error) when (error is IOException or ObjectDisposedException) { }
-            // The elevated copy closes the pipe once its shell has ended and its output is relayed.
+            // The elevated copy closes the pipe once its shell has ended.
             Completed?.Invoke();
         });
     }
 
-    /// <summary>
-    /// The elevated copy's mode, which App.Main enters first: runs the parent's profile in an ordinary
-    /// session and relays it through the parent's pipe until the shell ends or the parent closes the pipe.
-    /// </summary>
+    // The elevated copy's mode, which App.Main enters first: relays an ordinary session of the parent's
+    // profile through the parent's pipe until the shell ends or the parent closes the pipe.
     public static bool RunElevated(string[] args)
     {
         if (args is not [ElevatedMode, var name, var columns, var rows, var program, .. var arguments]) return false;

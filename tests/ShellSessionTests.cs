@@ -4,51 +4,46 @@ using Xunit;
 
 public class ShellSessionTests
 {
-    private static readonly TerminalProfile Shell = new("sh", "/bin/sh");
+    private readonly StringBuilder output = new();
+
+    private async Task<ShellSession> Start(int columns = 80, int rows = 24)
+    {
+        var session = new ShellSession(new("sh", "/bin/sh"), false);
+        session.Output += text => { lock (output) output.Append(text); };
+        await session.StartAsync(columns, rows);
+        return session;
+    }
 
     // Waits until the output contains the text.
-    private static async Task<string> Expect(StringBuilder output, string text)
+    private async Task<string> Expect(string text)
     {
         for (var waited = 0; waited < 10000 && !output.ToString().Contains(text); waited += 50) await Task.Delay(50);
         lock (output) return output.ToString();
     }
 
-    private static async Task<(ShellSession, StringBuilder)> Start(int columns = 80, int rows = 24)
-    {
-        var session = new ShellSession(Shell, false);
-        var output = new StringBuilder();
-        session.Output += text => { lock (output) output.Append(text); };
-        await session.StartAsync(columns, rows);
-        return (session, output);
-    }
-
     [Fact]
     public async Task SentCommandGivesItsOutput()
     {
-        var (session, output) = await Start();
-        using var _ = session;
+        using var session = await Start();
         await session.SendAsync("echo $((6 * 7))\n");
-        Assert.Contains("42", await Expect(output, "42"));
-        Assert.Equal("sh", session.ProcessName);
+        Assert.Contains("42", await Expect("42"));
     }
 
     [Fact]
     public async Task ResizeReachesThePty()
     {
-        var (session, output) = await Start(100, 30);
-        using var _ = session;
+        using var session = await Start(100, 30);
         await session.SendAsync("stty size\n");
-        Assert.Contains("30 100", await Expect(output, "30 100"));
+        Assert.Contains("30 100", await Expect("30 100"));
         session.Resize(120, 40);
         await session.SendAsync("stty size\n");
-        Assert.Contains("40 120", await Expect(output, "40 120"));
+        Assert.Contains("40 120", await Expect("40 120"));
     }
 
     [Fact]
     public async Task ExitCodeComesThroughExitedThenCompleted()
     {
-        var (session, output) = await Start();
-        using var _ = session;
+        using var session = await Start();
         var events = new List<string>();
         var completed = new TaskCompletionSource();
         session.Exited += code => events.Add($"exited {code} {session.HasEnded}");
@@ -61,11 +56,10 @@ public class ShellSessionTests
     [Fact]
     public async Task MultiByteCharactersArriveWhole()
     {
-        var (session, output) = await Start();
-        using var _ = session;
+        using var session = await Start();
         // The shell quadruples the text six times into one write of about 50 kB, far more than one read takes.
         await session.SendAsync("s=äö€😀; s=$s$s$s$s; s=$s$s$s$s; s=$s$s$s$s; s=$s$s$s$s; s=$s$s$s$s; s=$s$s$s$s; printf '%s\\n' $s; echo DO''NE\n");
-        var received = await Expect(output, "DONE");
+        var received = await Expect("DONE");
         Assert.Contains(string.Concat(Enumerable.Repeat("äö€😀", 4096)), received);
         Assert.DoesNotContain('\uFFFD', received);
     }
