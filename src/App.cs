@@ -11,11 +11,10 @@ public static class App
         var options = TerminalOptions.Load();
         Localization.Current.LanguageCode = options.Language;
         var window = new MainWindow(options);
-        TrayIcon? tray = null;
-        tray = window.Tray = new TrayIcon(window.Toggle, window.ShowOptions, () =>
+        window.Tray = new TrayIcon(window.Toggle, window.ShowOptions, () =>
         {
             foreach (var tab in window.Tabs) tab.Dispose();
-            tray!.Dispose();
+            window.Tray!.Dispose();
             application.Shutdown();
         });
         application.Run();
