@@ -141,7 +141,7 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
         if (disposed) return;
         if (View is not null)
         {
-            if (!ReferenceEquals(View.Parent, host))
+            if (!ReferenceEquals(View.Parent, host) && !ready.Task.IsFaulted)
             {
                 if (View.Parent is System.Windows.Controls.ContentControl old) old.Content = null;
                 host.Content = View;
@@ -247,7 +247,7 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
         {
             if (disposed) return;
             ready.TrySetException(error);
-            if (ReferenceEquals(host.Content, view))
+            if (host.Content is null || ReferenceEquals(host.Content, view))
             {
                 var label = new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap };
                 Localization.Bind(label, System.Windows.Controls.TextBlock.TextProperty, "Could not start terminal: {0}", () => new object[] { error.Message });
