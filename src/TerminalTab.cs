@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using WinFormsColorTranslator = System.Drawing.ColorTranslator;
 
 namespace Terminal.App;
 
@@ -71,7 +70,7 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
         {
             // Below full opacity the view background is transparent so the window's own opacity
             // shows through; otherwise it uses the configured colour.
-            view.DefaultBackgroundColor = options.BackgroundOpacity < 100 ? Color.Transparent : WinFormsColorTranslator.FromHtml(options.Background);
+            view.DefaultBackgroundColor = options.BackgroundOpacity < 100 ? Color.Transparent : ColorTranslator.FromHtml(options.Background);
             if (ready.Task.IsCompletedSuccessfully) SendAppearance();
         }
     }
@@ -149,7 +148,7 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
             RefreshLayout();
             return;
         }
-        var view = View = new WebView2 { DefaultBackgroundColor = appearance.BackgroundOpacity < 100 ? Color.Transparent : WinFormsColorTranslator.FromHtml(appearance.Background) };
+        var view = View = new WebView2 { DefaultBackgroundColor = appearance.BackgroundOpacity < 100 ? Color.Transparent : ColorTranslator.FromHtml(appearance.Background) };
         var root = System.Windows.Application.Current.Windows.OfType<MainWindow>().First(w => w.IsDropdown);
         var initializationHost = new ContentControl { Content = view };
         // WebView2 needs a live window handle to initialize, so the view is parked on the dropdown
