@@ -142,7 +142,7 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
         {
             if (!ReferenceEquals(View.Parent, host) && !ready.Task.IsFaulted)
             {
-                if (View.Parent is System.Windows.Controls.ContentControl old) old.Content = null;
+                if (View.Parent is ContentControl old) old.Content = null;
                 host.Content = View;
             }
             RefreshLayout();
@@ -248,8 +248,8 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
             ready.TrySetException(error);
             if (host.Content is null || ReferenceEquals(host.Content, view))
             {
-                var label = new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap };
-                Localization.Bind(label, System.Windows.Controls.TextBlock.TextProperty, "Could not start terminal: {0}", () => new object[] { error.Message });
+                var label = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap };
+                Localization.Bind(label, TextBlock.TextProperty, "Could not start terminal: {0}", () => new object[] { error.Message });
                 host.Content = label;
             }
         }
@@ -278,7 +278,7 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
         Session.Exited -= ProcessExited;
         Session.Completed -= QueueCompletedTabClose;
         Session.Dispose();
-        if (View?.Parent is System.Windows.Controls.ContentControl parent) parent.Content = null;
+        if (View?.Parent is ContentControl parent) parent.Content = null;
         View?.Dispose();
     }
 }
