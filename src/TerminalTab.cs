@@ -149,12 +149,12 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
             return;
         }
         var view = View = new WebView2 { DefaultBackgroundColor = appearance.BackgroundOpacity < 100 ? Color.Transparent : ColorTranslator.FromHtml(appearance.Background) };
-        var root = System.Windows.Application.Current.Windows.OfType<MainWindow>().First(w => w.IsDropdown);
+        var dropdown = System.Windows.Application.Current.Windows.OfType<MainWindow>().First(w => w.IsDropdown);
         var initializationHost = new ContentControl { Content = view };
         // WebView2 needs a live window handle to initialize, so the view is parked on the dropdown
         // window's initialization surface until the core is ready, then moved to the real host.
-        root.InitializationSurface.Children.Add(initializationHost);
-        root.UpdateLayout();
+        dropdown.InitializationSurface.Children.Add(initializationHost);
+        dropdown.UpdateLayout();
         try
         {
             // The environment task is static, so every tab shares one WebView2 environment and
@@ -253,7 +253,7 @@ public sealed partial class TerminalTab : IDisposable, INotifyPropertyChanged
                 host.Content = label;
             }
         }
-        finally { root.InitializationSurface.Children.Remove(initializationHost); }
+        finally { dropdown.InitializationSurface.Children.Remove(initializationHost); }
     }
 
     private void WriteOutput(string text)
